@@ -1,0 +1,103 @@
+using System;
+using System.Threading;
+
+using Newtonsoft.Json;
+
+using RestSharp;
+
+using Torritix.Client.Framework.Common;
+using Torritix.Client.Framework.Helper;
+
+using Torritix.Remediation.Agent.Common;
+using Torritix.Remediation.Agent.Common.DataModels;
+using Torritix.Remediation.Agent.Common.Exceptions;
+using Torritix.Remediation.Agent.Common.Interfaces;
+using Torritix.Remediation.Agent.Common.RestProvider.RestAdapterInterfaces;
+using Torritix.Remediation.Agent.Common.Utilities;
+
+namespace Torritix.Remediation.Agent.Plugin.TelemetryRules
+{
+    /// <summary>
+    /// A worker unit to upload the given telemetry rule to the server for processing.
+    /// </summary>
+    public sealed class TelemetryProblemUploadWorkUnit : BaseRestWorkUnit, IWorkUnit
+    {
+        public delegate void PostProcessProblemUploadDelegate(CreateProblemRequest requestPayload, CancellationToken cancellationToken, string responseContent);
+
+        private readonly CreateProblemRequest RequestPayload;
+        private readonly PostProcessProblemUploadDelegate PerformProblemUploadPostProcessing;
+
+        /// <summary>
+        /// Ctor
+        /// </summary>
+        /// <param name="log">ILog instance for logging</param>
+        /// <param name="restAdapter">RestAdapter instance for rest call</param>
+        /// <param name="cancelProcessingToken">CancellationToken for cancellation of this work unit</param>
+        /// <param name="processingDelegate">Post processing delegate</param>
+        /// <param name="requestPayload">Serialized Payload object</param>
+        public TelemetryProblemUploadWorkUnit(
+            ILog log,
+            IRemediationRestAdapter restAdapter,
+            CancellationToken cancelProcessingToken,
+            PostProcessProblemUploadDelegate processingDelegate,
+            CreateProblemRequest requestPayload)
+            : base(nameof(TelemetryProblemUploadWorkUnit), log, restAdapter, cancelProcessingToken)
+        {
+            ValidationUtils.ThrowIfArgumentNull(requestPayload, nameof(requestPayload));
+
+            PerformProblemUploadPostProcessing = processingDelegate;
+            RequestPayload = requestPayload;
+        }
+
+        /// <summary>
+        /// Performs the work associated with this work unit
+        /// </summary>
+        public bool PerformProcessing()
+        {
+            Log.Debug($"[{InstanceName}] {nameof(PerformProcessing)} - Begin");
+            bool success = false;
+
+            string serializedPayload = JsonConvert.SerializeObject(RequestPayload);
+
+            var restResult = PerformRestProcessing(Resources.CreateProblemPath, Method.POST, null, serializedPayload);
+            if (restResult.Item1)
+            {
+                if (!string.IsNullOrEmpty(restResult.Item2.Content))
+                {
+                    Log.Debug($"[{InstanceName}] " + $"{nameof(PerformProcessing)} - Successfully created problem for rule {RequestPayload.RuleId}");
+
+                    // process delegate
+                    if (PerformProblemUploadPostProcessing != null)
+                    {
+                        try
+                        {
+                            Log.Debug($"[{InstanceName}] {nameof(PerformProcessing)} - Calling into post-processing...");
+
+                            PerformProblemUploadPostProcessing(RequestPayload, CancelProcessingToken, restResult.Item2.Content);
+
+                            Log.Debug($"[{InstanceName}] {nameof(PerformProcessing)} - Post-processing succeeded...");
+                        }
+                        catch (Exception ex)
+                        {
+                            Log.Error($"[{InstanceName}] {nameof(PerformProcessing)} - {ex.Message}");
+                            Log.Trace($"{ex.ToString()}");
+                        }
+                    }
+                    success = true;
+                }
+                else
+                {
+                    Log.Error($"[{InstanceName}] {nameof(PerformProcessing)} returned empty response.");
+                    throw new AbortWorkUnitException("REST response content was empty or invalid");
+                }
+            }
+            else
+            {
+                Log.Error($"[{InstanceName}] " + $"{nameof(PerformProcessing)} - Unable to create problem on server for rule {RequestPayload.RuleId}");
+            }
+
+            Log.Debug($"[{InstanceName}] {nameof(PerformProcessing)} - End");
+            return success;
+        }
+    }
+}
