@@ -1,0 +1,45 @@
+using System.Collections.Generic;
+using System.Threading;
+using Torritix.Remediation.Agent.Common.DataModels;
+using Xunit;
+using static TelemetryRules.Tests.PluginHost;
+
+namespace TelemetryRules.Tests
+{
+    // Rules run a minute after they are received: each test waits past that minute, in a class
+    // of its own so that the two waits run side by side.
+    public sealed class InstallKeyTests
+    {
+        [Fact]
+        public void NewInstallKeyEmptiesCacheAndCancelsPendingRun()
+        {
+            using (var host = new PluginHost())
+            {
+                host.Plugin.OnNewRulesReceived(new List<RemediationRule> { Rule(1, new[] { Holds() }) }).Wait();
+
+                Assert.True(host.Plugin.ReinitializeDatabase());
+                Assert.Empty(host.Rows());
+                Thread.Sleep(65000);
+                Assert.Equal(0, host.SkillCalls);
+                Assert.Empty(host.Server.Problems);
+            }
+        }
+    }
+
+    public sealed class StopTests
+    {
+        [Fact]
+        public void StopCancelsPendingRun()
+        {
+            using (var host = new PluginHost())
+            {
+                host.Plugin.OnNewRulesReceived(new List<RemediationRule> { Rule(1, new[] { Holds() }) }).Wait();
+
+                host.Plugin.OnStopPlugin();
+                host.Stopped = true;
+                Thread.Sleep(65000);
+                Assert.Equal(0, host.SkillCalls);
+            }
+        }
+    }
+}
