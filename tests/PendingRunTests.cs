@@ -35,8 +35,7 @@ namespace TelemetryRules.Tests
             {
                 host.Plugin.OnNewRulesReceived(new List<RemediationRule> { Rule(1, new[] { Holds() }) }).Wait();
 
-                host.Plugin.OnStopPlugin();
-                host.Stopped = true;
+                host.Stop();
                 Thread.Sleep(65000);
                 Assert.Equal(0, host.SkillCalls);
             }

@@ -56,7 +56,7 @@ namespace TelemetryRules.Tests
 
         public int SkillCalls;
 
-        public bool Stopped;
+        private bool Stopped;
 
         public static string NewFolder() => Path.Combine(Path.GetTempPath(), "TelemetryRulesTests", Guid.NewGuid().ToString());
 
@@ -109,14 +109,19 @@ namespace TelemetryRules.Tests
             return Skills.ExecuteSkillAsync(skillName, input, cancellationToken);
         }
 
-        public void Dispose()
+        /// <summary>Stops the plugin as the host does, once.</summary>
+        public void Stop()
         {
             if (!Stopped)
             {
                 Stopped = true;
                 Plugin.OnStopPlugin();
             }
+        }
 
+        public void Dispose()
+        {
+            Stop();
             Server.Stop();
         }
     }

@@ -17,8 +17,7 @@ namespace TelemetryRules.Tests
         {
             using (var host = new PluginHost())
             {
-                host.Plugin.OnStopPlugin();
-                host.Stopped = true;
+                host.Stop();
 
                 Assert.True(File.Exists(Path.Combine(host.DataFolder, "TelemetryProcess", "Backup", "telemetryRules_cache.sqlite")));
                 using (var db = new SQLiteConnection(host.CacheFile))
