@@ -1,6 +1,4 @@
-using System.Collections.Generic;
 using System.Threading;
-using Torritix.Remediation.Agent.Common.DataModels;
 using Xunit;
 using static TelemetryRules.Tests.PluginHost;
 
@@ -15,7 +13,7 @@ namespace TelemetryRules.Tests
         {
             using (var host = new PluginHost())
             {
-                host.Plugin.OnNewRulesReceived(new List<RemediationRule> { Rule(1, new[] { Holds() }) }).Wait();
+                host.Receive(Rule(1, new[] { Holds() }));
 
                 Assert.True(host.Plugin.ReinitializeDatabase());
                 Assert.Empty(host.Rows());
@@ -33,7 +31,7 @@ namespace TelemetryRules.Tests
         {
             using (var host = new PluginHost())
             {
-                host.Plugin.OnNewRulesReceived(new List<RemediationRule> { Rule(1, new[] { Holds() }) }).Wait();
+                host.Receive(Rule(1, new[] { Holds() }));
 
                 host.Stop();
                 Thread.Sleep(65000);

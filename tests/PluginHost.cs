@@ -76,10 +76,16 @@ namespace TelemetryRules.Tests
             };
         }
 
+        /// <summary>Hands the rules to the plugin as the remediation engine does.</summary>
+        public void Receive(params RemediationRule[] rules)
+        {
+            Plugin.OnNewRulesReceived(new List<RemediationRule>(rules)).Wait();
+        }
+
         /// <summary>Hands the rules to the plugin and runs them at once.</summary>
         public void Run(params RemediationRule[] rules)
         {
-            Plugin.OnNewRulesReceived(new List<RemediationRule>(rules)).Wait();
+            Receive(rules);
             Plugin.DelayTelemetryRulesExecution(0);
         }
 

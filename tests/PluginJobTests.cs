@@ -33,7 +33,7 @@ namespace TelemetryRules.Tests
             var dataFolder = NewFolder();
             using (var host = new PluginHost(dataFolder))
             {
-                host.Plugin.OnNewRulesReceived(new List<RemediationRule> { Rule(1, new[] { Holds() }) }).Wait();
+                host.Receive(Rule(1, new[] { Holds() }));
             }
 
             // this start backs up the cache that holds the rule
@@ -49,7 +49,7 @@ namespace TelemetryRules.Tests
             using (var host = new PluginHost(dataFolder))
             {
                 Assert.Empty(host.Rows());
-                host.Plugin.OnNewRulesReceived(new List<RemediationRule> { Rule(2, new[] { Holds() }) }).Wait();
+                host.Receive(Rule(2, new[] { Holds() }));
                 Assert.Equal(2, host.Rows().Single().RuleId);
             }
         }
@@ -63,8 +63,8 @@ namespace TelemetryRules.Tests
                 host.Plugin.OnNewRulesReceived(new List<RemediationRule>()).Wait();
                 Assert.Empty(host.Rows());
 
-                host.Plugin.OnNewRulesReceived(new List<RemediationRule> { Rule(1, new[] { Holds() }), Rule(2, new[] { Fails() }) }).Wait();
-                host.Plugin.OnNewRulesReceived(new List<RemediationRule> { Rule(1, new[] { Fails() }) }).Wait();
+                host.Receive(Rule(1, new[] { Holds() }), Rule(2, new[] { Fails() }));
+                host.Receive(Rule(1, new[] { Fails() }));
 
                 var rows = host.Rows();
                 Assert.Equal(new[] { 1, 2 }, rows.Select(row => row.RuleId));
