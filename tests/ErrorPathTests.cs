@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
+using SQLite;
 using Torritix.Client.Framework;
 using Torritix.Client.Framework.Common;
 using Torritix.Remediation.Agent.Common;
@@ -60,7 +61,7 @@ namespace TelemetryRules.Tests
         }
 
         [Fact]
-        public void RecoverDatabaseSaysFalseWithoutSoundBackup()
+        public void RecoverDatabaseSaysFalseWithoutSoundBackupAndBackupKeepsLastSoundCopy()
         {
             var folder = PluginHost.NewFolder();
             var backup = new BackupAndRecovery(folder, "cache", "test", Log, new SQLiteDbMgrFactory(), new SystemThreadingTimerFactory());
@@ -69,6 +70,16 @@ namespace TelemetryRules.Tests
             Directory.CreateDirectory(Path.Combine(folder, "Backup"));
             File.WriteAllText(Path.Combine(folder, "Backup", "cache.sqlite"), new string('x', 4096));
             Assert.False(backup.RecoverDatabase());
+
+            using (var db = new SQLiteConnection(Path.Combine(folder, "cache.sqlite")))
+            {
+                db.Execute("CREATE TABLE Rules (Id INTEGER)");
+            }
+
+            backup.InitBackup();
+            File.WriteAllText(Path.Combine(folder, "cache.sqlite"), new string('x', 4096));
+            backup.InitBackup();
+            Assert.True(backup.RecoverDatabase());
         }
     }
 }

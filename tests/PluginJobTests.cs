@@ -120,7 +120,14 @@ namespace TelemetryRules.Tests
         {
             using (var host = new PluginHost())
             {
-                host.Run(Rule(8, new[] { Fails() }));
+                // a rule whose row is missing from the cache is skipped, and the next one still runs
+                host.Receive(Rule(9, new[] { Fails() }), Rule(8, new[] { Fails() }));
+                using (var db = new SQLiteConnection(host.CacheFile))
+                {
+                    db.Table<RemediationRuleDBO>().Delete(row => row.RuleId == 9);
+                }
+
+                host.Plugin.DelayTelemetryRulesExecution(0);
 
                 Assert.True(WaitFor(() => host.Server.RuleTriggers.Count == 1 && host.Rows().Single().RuleStatus == RemediationRuleStatus.RuleNotifiedToServer));
                 var details = host.Server.RuleTriggers.Single();

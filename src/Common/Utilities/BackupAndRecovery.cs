@@ -58,7 +58,7 @@ namespace Torritix.Remediation.Agent.Common.Utilities
         {
             try
             {
-                if (!File.Exists(BackupFile) || !IsBackupSound())
+                if (!File.Exists(BackupFile) || !IsBackupSound(BackupFolder))
                 {
                     Log.Warning($"[{OwnerName}] {nameof(RecoverDatabase)} - No sound backup of {DbName}");
                     return false;
@@ -79,16 +79,20 @@ namespace Torritix.Remediation.Agent.Common.Utilities
         {
             try
             {
-                Directory.CreateDirectory(BackupFolder);
-                File.Copy(DbFile, BackupFile, true);
-                if (IsBackupSound())
+                // the copy is checked beside the last backup, which it replaces only when sound
+                var newFolder = Path.Combine(BackupFolder, "New");
+                var newFile = Path.Combine(newFolder, DbName + ".sqlite");
+                Directory.CreateDirectory(newFolder);
+                File.Copy(DbFile, newFile, true);
+                if (IsBackupSound(newFolder))
                 {
+                    File.Move(newFile, BackupFile, true);
                     Log.Trace($"[{OwnerName}] {nameof(BackupDatabase)} - {DbName} backed up");
                 }
                 else
                 {
-                    File.Delete(BackupFile);
-                    Log.Error($"[{OwnerName}] {nameof(BackupDatabase)} - Backup of {DbName} failed its integrity check and was deleted");
+                    File.Delete(newFile);
+                    Log.Error($"[{OwnerName}] {nameof(BackupDatabase)} - Copy of {DbName} failed its integrity check and was deleted; the last backup is kept");
                 }
             }
             catch (Exception ex)
@@ -97,9 +101,9 @@ namespace Torritix.Remediation.Agent.Common.Utilities
             }
         }
 
-        private bool IsBackupSound()
+        private bool IsBackupSound(string folder)
         {
-            var backupDbMgr = DbMgrFactory.CreateInstance(BackupFolder, DbName);
+            var backupDbMgr = DbMgrFactory.CreateInstance(folder, DbName);
             try
             {
                 return backupDbMgr.IntegrityCheck();

@@ -330,6 +330,12 @@ namespace Torritix.Remediation.Agent.Plugin.TelemetryRules
           continue;
         }
 
+        if (remediationRuleDBO == null)
+        {
+          _log.Error($"{nameof(ExecuteTelemetryRules)} - Rule {telemetryRule.Rule.Id} was not found in DB");
+          continue;
+        }
+
         remediationRuleDBO.SerializedRuleTriggerDetails = JsonConvert.SerializeObject(ruleTriggerDetails);
         remediationRuleDBO.LastExecuted = DateTime.Now;
         remediationRuleDBO.UpdatedOn = DateTime.Now;
