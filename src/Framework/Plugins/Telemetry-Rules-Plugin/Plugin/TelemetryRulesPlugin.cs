@@ -173,7 +173,7 @@ namespace Torritix.Remediation.Agent.Plugin.TelemetryRules
 
       // Stop the rule execution
       _log.Trace($"OnStopPlugin - Closing cache database");
-      RulesPeriodicExecutionGenerator.Change(-1, -1);
+      RulesPeriodicExecutionGenerator.Change(Timeout.Infinite, Timeout.Infinite);
       RulesPeriodicExecutionGenerator.Dispose();
 
       // Clear current queues
