@@ -51,7 +51,7 @@ namespace Torritix.Remediation.Agent.Plugin.TelemetryRules
                 {
                     try
                     {
-                        conditionTasks[index] = InvokeSkill(agent, condition.Field, (Dictionary<string, object>)condition.Input);
+                        conditionTasks[index] = InvokeSkill(agent, condition.Field, condition.Input);
                     }
                     catch (Exception e)
                     {
@@ -125,7 +125,7 @@ namespace Torritix.Remediation.Agent.Plugin.TelemetryRules
 
             try
             {
-                return (bool)(processor.DynamicInvoke(arguments));
+                return (bool)processor.DynamicInvoke(arguments);
             }
             catch(Exception e)
             {
@@ -195,8 +195,6 @@ namespace Torritix.Remediation.Agent.Plugin.TelemetryRules
 
             foreach (Condition condition in ruleExpression.Conditions)
             {
-                _ = GetType(condition.Type);
-
                 ParameterExpression inputVariable = Expression.Parameter(GetType(condition.Type), condition.Field.ToLower());
 
                 ConstantExpression constant = Expression.Constant(Convert.ChangeType(condition.Value, GetType(condition.Type)));

@@ -317,7 +317,7 @@ namespace Torritix.Remediation.Agent.Plugin.TelemetryRules
         }
 
         // execution status will be updated for each rule
-        var remediationRuleDBO = new RemediationRuleDBO();
+        RemediationRuleDBO remediationRuleDBO;
         try
         {
           remediationRuleDBO = _telemetryRulesCacheDbMgr.Table<RemediationRuleDBO>().Where(x => x.RuleId == telemetryRule.Rule.Id).ToList().FirstOrDefault();  
